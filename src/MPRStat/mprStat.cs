@@ -224,12 +224,14 @@ namespace MPRStat
 			string			host;
 			string			adminPass;
 			
+			myTrace = new MyDebug.debug(debugFile);
 			cfg.Load(cfgFileName);
 
 			PubStatIdk = cfg.Get("PubStatIdk");
 			PubStatUser = cfg.Get("PubStatUser");
 			PubStatPass = cfg.Get("PubStatPass");
 			Console.Write("Loading WR...");
+			wr.url = cfg.Get("PubStatUrl");
 			MyDebug.debug.WriteLine("Pubstat IDK = " + (string.IsNullOrEmpty(PubStatIdk) ? "" : "****"));
 			if (wr.load(PubStatUser, PubStatPass, PubStatIdk))
 			{
