@@ -388,7 +388,7 @@ namespace MPRStat
 			raceStat.Clear();
 			UCIDToUN.Clear();
 
-			fp = File.Open(mprFileName, FileMode.Open);
+			fp = File.Open(mprFileName, FileMode.Open, FileAccess.Read);
 			fp.Seek(0, SeekOrigin.Begin);
 			mpHd = Reader.readHeader(fp);
 			currInfoRace.HName = "";
@@ -493,7 +493,8 @@ namespace MPRStat
 					Reader.pakGetShort(buffer, 4);
 					chatPak = new CHAT(buffer);
 					aPLID = UCIDToPLID(chatPak.UCID);
-					chat = exportstats.lfsColorToHtml((((raceStats)raceStat[aPLID]).nickName)) 
+					// a connection that is not a racer (host, spectator) has no nick name here
+					chat = exportstats.lfsColorToHtml(raceStat.ContainsKey(aPLID) ? ((raceStats)raceStat[aPLID]).nickName : "") 
 						+ " : " + exportstats.lfsColorToHtml(chatPak.mess);
 					MyDebug.debug.WriteLine(chat + "<BR>");
 					currInfoRace.chat.Add(chat);
@@ -918,7 +919,11 @@ namespace MPRStat
 			}
 			try
 			{
-				fp.Read(buffer,0,2);
+				// the recording may end without its end marker
+				if (fp.Read(buffer,0,2) < 2)
+				{
+					return null;
+				}
 			}
 			catch
 			{
@@ -932,7 +937,10 @@ namespace MPRStat
 			lastTStamp = tStamp;
 			totTStamp = nbTStamp*65536 + tStamp;
 			// byte containing the length of the record/frame
-			fp.Read(buffer,0,1);
+			if (fp.Read(buffer,0,1) == 0)
+			{
+				return null;
+			}
 			lenFrame = pakGetByte(buffer,0);
 			if (lenFrame == 255)
 			{

@@ -44,6 +44,7 @@ namespace MPRStat.Tests
 			mpr.lap(1, 1, 6600);
 			mpr.lap(3, 1, 7000);
 			mpr.chat(4, "hello <all>");
+			mpr.chat(0, "from the host");
 			mpr.split(2, 1, 2100);
 			mpr.split(2, 2, 3900);
 			mpr.lap(2, 2, 6600);
@@ -104,6 +105,23 @@ namespace MPRStat.Tests
 			// after Alpha leaves, Charlie (highest UCID) takes his UCID
 			Assert.Contains(span("#FF0000", "Alpha") + " : hello &lt;all&gt;<BR>", trace);
 			Assert.Contains(span("#00FF00", "Charlie") + " : bye<BR>", trace);
+			Assert.Contains("\n : from the host<BR>", trace);
+
+			// a recording cut before its end marker gives the same frames, then ends
+			string cut = race();
+			byte[] whole = File.ReadAllBytes(cut);
+			Array.Resize(ref whole, whole.Length - 3);
+			File.WriteAllBytes(cut, whole);
+			int frames = 0;
+			using (Stream fp = File.OpenRead(cut))
+			{
+				Reader.readHeader(fp);
+				while (frames < 100 && Reader.getFrame(fp) != null)
+				{
+					frames++;
+				}
+			}
+			Assert.Equal(15, frames);
 		}
 
 		[Fact]
