@@ -541,27 +541,27 @@ namespace MPRStat
 		//***********************************************************
 		public static int pakGetWord(byte[] pak, int first)
 		{
-			return (int)BitConverter.ToUInt16(pak,first);
+			return BitConverter.ToUInt16(pak,first);
 		}
 		//***********************************************************
 		public static int pakGetShort(byte[] pak, int first)
 		{
-			return (int) BitConverter.ToInt16(pak,first);
+			return BitConverter.ToInt16(pak,first);
 		}
 		//***********************************************************
 		public static long pakGetUnsigned(byte[] pak, int first)
 		{
-			return (long) BitConverter.ToUInt32(pak, first);
+			return BitConverter.ToUInt32(pak, first);
 		}
 		//***********************************************************
 		public static int pakGetInt(byte[] pak, int first)
 		{
-			return (int) BitConverter.ToInt32(pak, first);
+			return BitConverter.ToInt32(pak, first);
 		}
 		//***********************************************************
 		public static float pakGetFloat(byte[] pak, int first)
 		{
-			return ((float)BitConverter.ToSingle(pak,first));
+			return BitConverter.ToSingle(pak,first);
 		}
 		//***********************************************************
 		
@@ -1076,7 +1076,7 @@ namespace MPRStat
 			int len				= Reader.pakGetShort(packet, 4);
 			len					= Math.Max(0, Math.Min(len, packet.Length - 10));
 			this.UCID			= Reader.pakGetByte(packet, 3);
-			this.mess			= (Reader.pakGetString(packet, 10, len));
+			this.mess			= Reader.pakGetString(packet, 10, len);
 		}
 	}
 }
