@@ -898,7 +898,7 @@ namespace MPRStat
 			int				bShift;
 
 			int				indFrame;
-			int				lenFrame;
+			int				kindFrame;
 
 			if (firstGetFrame == true)
 			{
@@ -936,17 +936,17 @@ namespace MPRStat
 			}
 			lastTStamp = tStamp;
 			totTStamp = nbTStamp*65536 + tStamp;
-			// byte containing the length of the record/frame
+			// byte containing the kind of the record/frame
 			if (fp.Read(buffer,0,1) == 0)
 			{
 				return null;
 			}
-			lenFrame = pakGetByte(buffer,0);
-			if (lenFrame == 255)
+			kindFrame = pakGetByte(buffer,0);
+			if (kindFrame == 255)
 			{
 				return null;
 			}
-			switch(lenFrame)
+			switch(kindFrame)
 			{
 				case 254: 
 				packLen = 72;
@@ -992,9 +992,9 @@ namespace MPRStat
 					aFrame[indFrame++] = buffer[1];
 					aFrame[indFrame++] = buffer[2];
 					aFrame[indFrame++] = buffer[3];
-					int pkType = len + 1;
-					aFrame[indFrame++] = (byte)(pkType % 256);
-					aFrame[indFrame++] = (byte)(pkType / 256);
+					int lenEvent = len + 1;
+					aFrame[indFrame++] = (byte)(lenEvent % 256);
+					aFrame[indFrame++] = (byte)(lenEvent / 256);
 					for(i = 0 ; i <= len + 6 ; i++)
 					{
 						aFrame[indFrame++] = buffer[bShift + i];
