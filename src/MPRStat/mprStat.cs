@@ -481,16 +481,13 @@ namespace MPRStat
 			{
 				buffer = Reader.getFrame(fp);
 				if (buffer == null) break;
-				int t = Reader.pakGetByte(buffer, 2);
-				switch(t)
+				switch(Reader.pakGetByte(buffer, 2))
 				{
 					case 0xFC:
-					Reader.pakGetShort(buffer, 4);
 					trEvent(buffer);
 					break;
 
 					case 0xFD:
-					Reader.pakGetShort(buffer, 4);
 					chatPak = new CHAT(buffer);
 					aPLID = UCIDToPLID(chatPak.UCID);
 					// a connection that is not a racer (host, spectator) has no nick name here
